@@ -91,6 +91,8 @@ public class LauncherTests : IClassFixture<Display>, IDisposable
 
     string Log => Path.Combine(app, "data", "bot.log");
 
+    string Pids => Path.Combine(app, "data", "bot.pids");
+
     void LayOut(string runtimeDir = "_runtime")
     {
         foreach (var file in new[] { "Launcher.exe", "StopLauncher.exe" })
@@ -136,27 +138,27 @@ public class LauncherTests : IClassFixture<Display>, IDisposable
 
     int BotPid()
     {
-        var pids = Path.Combine(app, "data", "bot.pids");
-        for (var i = 0; i < 100 && !File.Exists(pids); i++) Thread.Sleep(100);
-        return int.Parse(File.ReadAllLines(pids).Single());
+        for (var i = 0; i < 100 && !File.Exists(Pids); i++) Thread.Sleep(100);
+        return int.Parse(File.ReadAllLines(Pids).Single());
     }
 
     static string[] Stat(int pid) => File.ReadAllText($"/proc/{pid}/stat").Split(')')[1].Split(' ');
 
     static int ParentPid(int pid) => int.Parse(Stat(pid)[2]);
 
+    static bool Running(int pid) => File.Exists($"/proc/{pid}/stat") && Stat(pid)[1] != "Z";
+
     static bool Ended(int pid)
     {
         for (var i = 0; i < 50; i++, Thread.Sleep(100))
-            if (!File.Exists($"/proc/{pid}/stat") || Stat(pid)[1] == "Z") return true;
+            if (!Running(pid)) return true;
         return false;
     }
 
     public void Dispose()
     {
-        var pids = Path.Combine(app, "data", "bot.pids");
-        if (File.Exists(pids))
-            foreach (var pid in File.ReadAllLines(pids).Select(int.Parse).Where(pid => !Ended(pid)))
+        if (File.Exists(Pids))
+            foreach (var pid in File.ReadAllLines(Pids).Select(int.Parse).Where(Running))
             {
                 var runtimePid = ParentPid(pid);
                 Process.GetProcessById(pid).Kill();
