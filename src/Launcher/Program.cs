@@ -126,8 +126,7 @@ namespace QuadeNia
                 var pythonRoot = Path.Combine(localAppData, "Programs", "Python");
                 if (Directory.Exists(pythonRoot))
                 {
-                    var dirs = Directory.GetDirectories(pythonRoot, "Python*");
-                    foreach (var dir in dirs)
+                    foreach (var dir in Directory.GetDirectories(pythonRoot, "Python*"))
                     {
                         var pythonw = Path.Combine(dir, "pythonw.exe");
                         if (File.Exists(pythonw)) return pythonw;
